@@ -1,0 +1,8 @@
+namespace AiTools.LmStudio;
+
+public enum DeliveryTopology
+{
+    Text,
+    FunctionCalling,
+    StructuredOutput
+}

@@ -1,0 +1,3 @@
+namespace AiTools.LmStudio;
+
+public enum LoadConfigState { Resolved, Missing, Unreadable, Ambiguous }

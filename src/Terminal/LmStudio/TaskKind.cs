@@ -1,0 +1,3 @@
+namespace AiTools.LmStudio;
+
+public enum TaskKind { Dispatcher, Chain, Write }

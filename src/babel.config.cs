@@ -1,0 +1,15 @@
+namespace AiTools.LmStudio;
+
+public enum TaskKind
+{
+    Dispatcher,
+    Chain,
+    Write
+}
+
+public enum DeliveryTopology
+{
+    Text,
+    FunctionCalling,
+    StructuredOutput
+}

@@ -1,0 +1,12 @@
+namespace AiTools.LmStudio;
+
+public enum LoadConfigState
+{
+    Resolved,
+
+    Missing,
+
+    Unreadable,
+
+    Ambiguous
+}
