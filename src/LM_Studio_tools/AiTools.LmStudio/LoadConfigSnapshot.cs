@@ -16,6 +16,7 @@ namespace AiTools.LmStudio;
 /// <param name="ContentHash">Bu degerlerin icerik kimligi.</param>
 /// <param name="EvalBatchSize">Eval batch boyutu.</param>
 /// <param name="Prediction">Tahmin config'inin anligi.</param>
+/// <param name="Notes">Config aranirken dusulen bulgular (GGUF yok / sinanamadi).</param>
 public sealed record LoadConfigSnapshot(
     LoadConfigState State,
     string? Source,
@@ -27,7 +28,8 @@ public sealed record LoadConfigSnapshot(
     long? ParallelSessions,
     string? ContentHash = null,
     long? EvalBatchSize = null,
-    PredictionConfigSnapshot? Prediction = null)
+    PredictionConfigSnapshot? Prediction = null,
+    IReadOnlyList<LoadConfigNote>? Notes = null)
 {
     /// <summary>Hicbir kayit yolu bulunmadiysa KANIT YOK anligi (alanlar hep bos).</summary>
     public static LoadConfigSnapshot Unresolved(LoadConfigState state, string? source = null) =>

@@ -6,7 +6,7 @@ namespace AiTools.LmStudio;
 
 public static class LoadConfigProbe
 {
-    private const string ConfigRootRelative = @".lmstudio\.internal\user-concrete-model-default-config";
+    private const string ConfigRootRelative = ".lmstudio/.internal/user-concrete-model-default-config";
 
     public static string? DefaultRoot
     {
