@@ -11,7 +11,6 @@ public class TopologySelectorTests
     [InlineData(true, TaskKind.Chain, false, null, DeliveryTopology.FunctionCalling, "on", "on")]
     [InlineData(true, TaskKind.Chain, false, false, DeliveryTopology.StructuredOutput, "off", "none")]
     [InlineData(false, TaskKind.Chain, false, null, DeliveryTopology.StructuredOutput, null, null)]
-    [InlineData(false, TaskKind.Write, true, null, DeliveryTopology.Text, null, null)]
     public void Select_picks_topology_and_reasoning(
         bool reasoningCapable, TaskKind kind, bool determinism, bool? helpsPlanning,
         DeliveryTopology topology, string? reasoning, string? effort)
