@@ -205,7 +205,9 @@ public static class LoadConfigProbe
     private static string Stringify(JsonElement value)
     {
         var text = value.ValueKind == JsonValueKind.String ? (value.GetString() ?? string.Empty) : value.GetRawText();
-        return text.Length > 200 ? text[..200] + "..." : text;
+        return text.Length > PredictionConfigSnapshot.OtherValueMaxChars
+            ? text[..PredictionConfigSnapshot.OtherValueMaxChars] + "..."
+            : text;
     }
 
     private static JsonElement? Unwrap(Dictionary<string, JsonElement> fields, string key)
