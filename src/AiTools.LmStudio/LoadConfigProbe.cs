@@ -111,9 +111,9 @@ public static class LoadConfigProbe
         if (slash >= 0)
         {
             var publisher = key[..slash];
-            var configPub = configStem.IndexOf('/');
-            var local = configPub >= 0 ? configStem[..configPub] : string.Empty;
-            if (!local.Equals(publisher, StringComparison.OrdinalIgnoreCase)) return false;
+            var configSlash = configStem.IndexOf('/');
+            var configPublisher = configSlash >= 0 ? configStem[..configSlash] : string.Empty;
+            if (!configPublisher.Equals(publisher, StringComparison.OrdinalIgnoreCase)) return false;
         }
 
         var modelKeyTail = key[(key.LastIndexOf('/') + 1)..];
