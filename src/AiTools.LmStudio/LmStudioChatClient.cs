@@ -69,23 +69,23 @@ public sealed class LmStudioChatClient : IChatClient
             throw new HttpRequestException($"LM Studio native API {(int)httpResponse.StatusCode}: {body}");
         }
 
-        var combined = JsonSerializer.Deserialize<NativeChatResponse>(body, JsonOpts)
+        var nativeResponse = JsonSerializer.Deserialize<NativeChatResponse>(body, JsonOpts)
             ?? throw new InvalidOperationException("LM Studio yaniti parse edilemedi.");
 
         // Teslimat message item'larından; reasoning item'ları ayrı bir
         // additional property'ye (reasoning_text) gider.
-        var text = string.Concat(combined.Output.Where(o => o.Type == "message").Select(o => o.Content));
-        var reasoning = string.Concat(combined.Output.Where(o => o.Type == "reasoning").Select(o => o.Content));
+        var text = string.Concat(nativeResponse.Output.Where(o => o.Type == "message").Select(o => o.Content));
+        var reasoning = string.Concat(nativeResponse.Output.Where(o => o.Type == "reasoning").Select(o => o.Content));
 
         var response = new ChatResponse(new ChatMessage(ChatRole.Assistant, text))
         {
-            ResponseId = combined.ResponseId,
-            ConversationId = combined.ResponseId,
-            ModelId = combined.ModelInstanceId,
+            ResponseId = nativeResponse.ResponseId,
+            ConversationId = nativeResponse.ResponseId,
+            ModelId = nativeResponse.ModelInstanceId,
             RawRepresentation = body,
         };
 
-        if (combined.Stats is { } stats)
+        if (nativeResponse.Stats is { } stats)
         {
             response.Usage = new UsageDetails
             {
