@@ -17,7 +17,7 @@ public sealed partial class LmStudioOpenAiToolClient
         var body = new JsonObject {
             ["model"] = model,
             ["max_tokens"] = maxTokens,
-            ["messages"] = new JsonArray(messages.Select(m => (JsonNode?)m.DeepClone()).ToArray()),
+            ["messages"] = new JsonArray(messages.Select(m => m.DeepClone()).ToArray()),
             ["response_format"] = new JsonObject {
                 ["type"] = "json_schema",
                 ["json_schema"] = new JsonObject { ["name"] = schemaName, ["strict"] = strict, ["schema"] = jsonSchema.DeepClone() },

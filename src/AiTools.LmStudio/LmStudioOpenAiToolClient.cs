@@ -27,8 +27,8 @@ public sealed partial class LmStudioOpenAiToolClient
             ["model"] = model,
             ["max_tokens"] = maxTokens,
             ["tool_choice"] = "auto",
-            ["messages"] = new JsonArray(messages.Select(m => (JsonNode?)m.DeepClone()).ToArray()),
-            ["tools"] = new JsonArray(tools.Select(t => (JsonNode?)t.DeepClone()).ToArray()),
+            ["messages"] = new JsonArray(messages.Select(m => m.DeepClone()).ToArray()),
+            ["tools"] = new JsonArray(tools.Select(t => t.DeepClone()).ToArray()),
         };
         using var response = await http.PostAsJsonAsync("/v1/chat/completions", body, JsonOpts, ct);
         var text = await response.Content.ReadAsStringAsync(ct);
